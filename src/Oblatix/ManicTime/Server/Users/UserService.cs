@@ -1,0 +1,472 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Versioning;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Extensions;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Oblatix.ManicTime.Server.Users
+{
+    public partial class UserService : IUserService
+    {
+        private readonly IUserDatabase _userDatabase;
+        private readonly ServerRoleDatabase _serverRoleDatabase;
+        private readonly TeamDatabase _teamDatabase;
+        private readonly LeaveService _leaveService;
+        private readonly LeaveTypeDatabase _leaveTypeDatabase;
+        private readonly IWindowsUserFinder _windowsUserFinder;
+        private readonly ITimelineService _timelineService;
+        private readonly PasswordHasher _passwordHasher;
+        private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
+        private readonly GlobalAppSettings _globalAppSettings;
+        private readonly ILogger<UserService> _logger;
+        private readonly TokenGenerator _tokenGenerator;
+        private readonly IUserContextScopeFactory _userContextScopeFactory;
+        private readonly IMultitenancySettings _multitenancySettings;
+        private readonly NotificationService _notificationService;
+        private readonly TagCombinationListDatabase _tagCombinationListDatabase;
+        private readonly AnnualLeaveDatabase _annualLeaveDatabase;
+        private readonly LicenseReader _licenseReader;
+        private readonly AsyncLockWithKey _getOrCreateUserLock = new(useReaderWriterLock: true);
+
+        public bool CanEditUsers => true;
+
+        public UserService(
+            IUserDatabase userDatabase,
+            ServerRoleDatabase serverRoleDatabase,
+            TeamDatabase teamDatabase,
+            LeaveService leaveService,
+            LeaveTypeDatabase leaveTypeDatabase,
+            IWindowsUserFinder windowsUserFinder,
+            ITimelineService timelineService,
+            PasswordHasher passwordHasher,
+            ScreenshotsDiagnosticsService screenshotsDiagnosticsService,
+            GlobalAppSettings globalAppSettings,
+            ILogger<UserService> logger,
+            TokenGenerator tokenGenerator,
+            IUserContextScopeFactory userContextScopeFactory,
+            IMultitenancySettings multitenancySettings,
+            NotificationService notificationService,
+            IServiceProvider serviceProvider,
+            TagCombinationListDatabase tagCombinationListDatabase,
+            AnnualLeaveDatabase annualLeaveDatabase
+        )
+        {
+            _userDatabase = userDatabase;
+            _serverRoleDatabase = serverRoleDatabase;
+            _teamDatabase = teamDatabase;
+            _leaveService = leaveService;
+            _leaveTypeDatabase = leaveTypeDatabase;
+            _windowsUserFinder = windowsUserFinder;
+            _timelineService = timelineService;
+            _passwordHasher = passwordHasher;
+            _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
+            _globalAppSettings = globalAppSettings;
+            _logger = logger;
+            _tokenGenerator = tokenGenerator;
+            _userContextScopeFactory = userContextScopeFactory;
+            _multitenancySettings = multitenancySettings;
+            _notificationService = notificationService;
+            _tagCombinationListDatabase = tagCombinationListDatabase;
+            _annualLeaveDatabase = annualLeaveDatabase;
+            _licenseReader = serviceProvider.GetRequiredService<LicenseReader>();
+        }
+
+        /// <summary>
+        /// Deletes all data related to the user.
+        /// </summary>
+        public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
+        {
+            var user = await _userDatabase.GetByIdOrNullAsync(userId, cancellationToken)
+               .ConfigureAndResultAwait();
+            await _serverRoleDatabase.RemoveUserFromRoleAsync(userId, cancellationToken)
+                .ConfigureAndResultAwait();
+            _leaveService.DeleteDataForUser(userId);
+            _timelineService.ClearTimelinesForUser(userId);
+            _screenshotsDiagnosticsService.DeleteScreenshotsDirectoryForUser(userId);
+            await TagAssignmentCacheDatabase.DeleteTagAssignmentForUserAsync(cancellationToken, userId)
+                .ConfigureAndResultAwait();
+            await TagAssignmentDatabase.DeleteTagAssignmentsForUserAsync(cancellationToken, userId)
+                .ConfigureAndResultAwait();
+            await CurrentTimestampDatabase.DeleteForUserAsync(userId, cancellationToken)
+                .ConfigureAndResultAwait();
+
+            await AutotaggingCommonRuleSetterDatabase.DeleteRulesForUserAsync(userId, cancellationToken)
+                .ConfigureAndResultAwait();
+            await AutotaggingRuleTestDatabase.DeleteForUserAsync(cancellationToken, userId)
+                .ConfigureAndResultAwait();
+            await _tagCombinationListDatabase.DeleteForUserAsync(cancellationToken, user.Name)
+                .ConfigureAndResultAwait();
+            await _annualLeaveDatabase.DeleteAnnualLeaveRelatedDataForUserAsync(_userDatabase, cancellationToken, userId)
+                .ConfigureAndResultAwait();
+        }
+
+        public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+        {
+            foreach (var teamUser in await _teamDatabase.GetAllTeamUsers(cancellationToken).ConfigureAndResultAwait())
+            {
+                if (!await _userDatabase.TryGetByIdAsync(teamUser.UserId, cancellationToken).ConfigureAndResultAwait())
+                {
+                    await _teamDatabase.DeleteTeamMemberAsync(teamUser.Id, cancellationToken).ConfigureAndResultAwait();
+                    _logger.Info(
+                        $"Team member deleted because the user no longer exists. Id: {teamUser.UserId} Name: {teamUser.Name}.");
+                }
+            }
+
+            foreach (var tagAccessRight in await TagAccessRightDatabase.GetAllAsync(cancellationToken)
+                .ConfigureAndResultAwaitIgnoringCancellation(Array.Empty<TagAccessRight>()))
+            {
+                if (tagAccessRight.UserId != null &&
+                    !await _userDatabase.TryGetByIdAsync(tagAccessRight.UserId.Value, cancellationToken)
+                        .ConfigureAndResultAwait())
+                {
+                    _logger.Info(
+                        $"Tag AccessRight deleted because the user no longer exists. Id: {tagAccessRight.UserId} Tag Id: {tagAccessRight.TagId} Access Right: {tagAccessRight.Right}.");
+                    await TagAccessRightDatabase.RemoveAsync(cancellationToken, tagAccessRight.Id)
+                        .ConfigureAndResultAwait();
+                }
+
+                if (tagAccessRight.TeamId != null && !await _teamDatabase
+                        .TryGetByIdAsync(tagAccessRight.TeamId.Value, cancellationToken).ConfigureAndResultAwait())
+                {
+                    _logger.Info(
+                        $"Tag AccessRight deleted because the team no longer exists. Id: {tagAccessRight.TeamId} Tag Id: {tagAccessRight.TagId} Access Right: {tagAccessRight.Right}.");
+                    await TagAccessRightDatabase.RemoveAsync(cancellationToken, tagAccessRight.Id)
+                        .ConfigureAndResultAwait();
+                }
+            }
+        }
+
+        [SupportedOSPlatform("windows")]
+        public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users,
+            CancellationToken cancellationToken)
+        {
+            var users1 = users.ToArray();
+            try
+            {
+                using var impersonation = await _userContextScopeFactory.CreateLocalImpersonationOfManicTimeServerAsync()
+                    .ConfigureAwait(false);
+
+                var adUsers = await _windowsUserFinder.GetUsersAsync(users1.Where(user => user.LoginType == LoginType.Windows),
+                    cancellationToken).ConfigureAndResultAwait();
+                foreach (var user in users1.Where(user => user.LoginType == LoginType.Windows)
+                    .Join(adUsers, user => user.UserSourceInfo, adUser => adUser.UserSourceInfo, (user, adUser) => (user, adUser)))
+                {
+                    if (!string.IsNullOrWhiteSpace(user.adUser.FirstName)
+                        && !string.IsNullOrWhiteSpace(user.adUser.LastName)
+                        && (user.user.FirstName != user.adUser.FirstName || user.user.LastName != user.adUser.LastName))
+                    {
+                        var oldName = user.user.FullName;
+                        user.user.FirstName = user.adUser.FirstName;
+                        user.user.LastName = user.adUser.LastName;
+                        await _userDatabase.UpdateUserNameAsync(user.user.Id, user.user.FirstName, user.user.LastName, cancellationToken).ConfigureAndResultAwait();
+                        _logger.Info($"User {oldName} changed his name to {user.user.Name}.");
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                _logger.Warning(
+                    $"Following exception was thrown while updating user names from Active directory. Exception: {exception}.");
+            }
+        }
+
+        [SupportedOSPlatform("windows")]
+        public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
+        {
+            var users = await _userDatabase.GetAllAsync(cancellationToken).ConfigureAndResultAwait();
+            foreach (var duplicatedNameUser in users.DuplicatesBy(user => user.Name))
+            {
+                try
+                {
+                    using var impersonation = await _userContextScopeFactory.CreateLocalImpersonationOfManicTimeServerAsync()
+                        .ConfigureAwait(false);
+
+                    var adUser = await _windowsUserFinder.GetByDomainAsync(duplicatedNameUser.UserSourceInfo, cancellationToken)
+                        .ConfigureAndResultAwait();
+                    if (adUser is not null)
+                    {
+                        duplicatedNameUser.FirstName = adUser.FirstName;
+                        duplicatedNameUser.LastName = adUser.LastName;
+                        await _userDatabase.UpdateUserNameAsync(duplicatedNameUser.Id, duplicatedNameUser.FirstName, duplicatedNameUser.LastName, cancellationToken).ConfigureAndResultAwait();
+
+                        _logger.Info($"User {duplicatedNameUser.Name} with UserSourceInfo {duplicatedNameUser.UserSourceInfo} changed his name to {duplicatedNameUser.FirstName} {duplicatedNameUser.LastName} to get rid of username duplicity.");
+                    }
+                }
+                catch (Exception exception)
+                {
+                    _logger.Warning($"Following exception was thrown while renaming a duplicate username {duplicatedNameUser.Name}. Exception: {exception}.");
+                }
+            }
+        }
+
+        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
+        {
+            await using (_multitenancySettings.EnterTemporaryAdminAccessScope()) // It can be Query Caller impersonated at this point. So we cannot read UserDatabase directly.
+            await using (await _getOrCreateUserLock.EnterLockAsync(cancellationToken).ConfigureAndResultAwait())
+            {
+                await RemoveAllDeletedUserReferencesAsync(cancellationToken).ConfigureAndResultAwait();
+                await RenameDuplicateUsernamesAsync(cancellationToken).ConfigureAndResultAwait();
+            }
+
+            cancellationToken.ThrowIfCancellationRequested();
+            var users = await userSources.SelectConcurrentlyAsyncEx(
+                    async userSource =>
+                    {
+                        var getUserResult = await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAndResultAwait();
+                        return getUserResult == null ? null : await UpdateUserFreeVersionExpiration(getUserResult.User).ConfigureAndResultAwait();
+                    })
+                .ConfigureAndResultAwait();
+            return users.Where(u => u != null).ToArray()!;
+        }
+
+        public async Task<GetOrCreateUserResult?> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
+        {
+            await using var scope1 = _multitenancySettings.EnterTemporaryAdminAccessScope(); // It can be Query Caller impersonated at this point. So we cannot read UserDatabase directly.
+            await using var getOrCreateLockScope = await _getOrCreateUserLock.EnterLockAsync(cancellationToken).ConfigureAndResultAwait();
+
+            await using var scope2 = _multitenancySettings.EnterTemporaryAdminAccessScope(); // Must be here after obtaining getOrCreateLockScope, otherwise it would impersonate with own user and not release ourselves - which would cause a deadlock.
+            cancellationToken.ThrowIfCancellationRequested();
+            if (await GetAsync(userSource, cancellationToken).ConfigureAndResultAwait() is { } user)
+            {
+                return new GetOrCreateUserResult(user, false);
+            }
+
+            cancellationToken.ThrowIfCancellationRequested();
+            var createdUser = await CreateUserAsync(userSource, cancellationToken).ConfigureAndResultAwait();
+            return new GetOrCreateUserResult(createdUser, true);
+        }
+
+        private async Task<ServerUser> UpdateUserFreeVersionExpiration(ServerUser user)
+        {
+            if (!_licenseReader.TryGetLicense(out var license))
+            {
+                user.FreeVersionExpiration = user.Created.AddDays(ManicTimeLicenseDefaults.Instance.TrialDays);
+            }
+            else if (_licenseReader.CanBeCommunity(license))
+            {
+                user.FreeVersionExpiration = user.Created.AddYears(10);
+            }
+            else
+            {
+                var trial = _licenseReader.GetTrialExpiration(license);
+                if (trial is null)
+                {
+                    return user;
+                }
+
+                var userExpiration = user.Created.AddDays(ManicTimeLicenseDefaults.Instance.TrialDays);
+                user.FreeVersionExpiration = (trial >= userExpiration ? trial : userExpiration)!.Value;
+                if (user.Created < license.Created)
+                {
+                    user.FreeVersionExpiration = user.FreeVersionExpiration.Value.AddDays(ManicTimeLicenseDefaults.Instance.TrialDays);
+                }
+            }
+
+            return user;
+        }
+
+        public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
+        {
+            switch (userSource.LoginType)
+            {
+                case LoginType.UauthenticatedLocal:
+                case LoginType.Token:
+                case LoginType.DemoUsersGeneratedByLanrenia:
+                case LoginType.SingleSignOnWithAzureEntraId:
+                case LoginType.LanreniaSso:
+                case LoginType.SingleSignOnWithOpenId:
+                    return await _userDatabase.GetByUserSourceOrNullAsync(userSource, cancellationToken).ConfigureAndResultAwait();
+
+                case LoginType.Windows:
+                {
+                    if (!(userSource is WindowsUserSource windowsUserSource))
+                    {
+                        throw new ArgumentException($"User is not of type {typeof(WindowsUserSource).Name}");
+                    }
+
+                    try
+                    {
+                        var existing = await _userDatabase.GetByUserSourceOrNullAsync(userSource, cancellationToken).ConfigureAndResultAwait();
+                        var result = await _windowsUserFinder.GetBySidAsync(windowsUserSource, cancellationToken).ConfigureAndResultAwaitIgnoringCancellation();
+                        if (result != null)
+                        {
+                            result = result with { UserType = result.UserType == UnauthenticatedUserType.Cloud ? UnauthenticatedUserType.CloudSso : result.UserType };
+                        }
+
+                        result = result ?? ServerUser.CreateDebugIfEnabled(LoginType.Windows, _logger);
+                        if (result != null)
+                        {
+                            if (existing == null)
+                            {
+                                await _userDatabase.UpdateUserNameAsync(result.Id, result.FirstName, result.LastName, cancellationToken).ConfigureAndResultAwait();
+                            }
+                        }
+
+                        return result;
+                    }
+                    catch (Exception)
+                    {
+                        // ignored
+                    }
+
+                    return null;
+                }
+                default:
+                    throw new ArgumentOutOfRangeException(nameof(userSource.LoginType), userSource.LoginType, null);
+            }
+
+        }
+
+        public async Task<ServerUser> CreateUserAsync(IUserSource user, CancellationToken cancellationToken)
+        {
+            var isFirstLoginEver = await _userDatabase.IsEmptyAsync(cancellationToken).ConfigureAndResultAwaitIgnoringCancellation();
+            ServerUser newUser;
+            switch (user.LoginType)
+            {
+                case LoginType.Token:
+                case LoginType.UauthenticatedLocal:
+                    newUser = new ServerUser { Name = user.Username, FirstName = user.FirstName, LastName = user.LastName };
+                    break;
+                case LoginType.Windows:
+                    switch (user)
+                    {
+                        case WindowsUserSource windowsUserSource:
+                        {
+                            var existing = await _userDatabase.GetByUserSourceOrNullAsync(user, cancellationToken).ConfigureAndResultAwaitIgnoringCancellation();
+                            if (existing is not null)
+                            {
+                                newUser = existing;
+                            }
+                            else
+                            {
+                                newUser = windowsUserSource.Domain == Environment.MachineName
+                                          && await _windowsUserFinder.GetByUsernameAsync(windowsUserSource.Username, cancellationToken).ConfigureAndResultAwaitIgnoringCancellation() is { } existingLocalUser
+                                    ? existingLocalUser
+                                    : await _windowsUserFinder.GetBySidAsync(windowsUserSource, cancellationToken).ConfigureAndResultAwaitIgnoringCancellation()
+                                      ?? new ServerUser { Name = windowsUserSource.Username };
+                            }
+
+                            break;
+                        }
+                        default:
+                            throw new InvalidOperationException(
+                                $"Attempted to create a windows user from an unexpected type of userSource: {user?.GetType().Name}");
+                    }
+                    break;
+                case LoginType.DemoUsersGeneratedByLanrenia:
+                    newUser = new ServerUser
+                    {
+                        Name = user.Username,
+                        FirstName = user.FirstName,
+                        LastName = user.LastName,
+                        UserSourceInfo = user.UserId,
+                        LoginType = LoginType.DemoUsersGeneratedByLanrenia
+                    };
+                    break;
+                case LoginType.LanreniaSso:
+                case LoginType.SingleSignOnWithAzureEntraId:
+                case LoginType.SingleSignOnWithOpenId:
+                    var createdSSOUser = new ServerUser
+                    {
+                        Name = user.Username,
+                        FirstName = user.FirstName,
+                        LastName = user.LastName,
+                        UserSourceInfo = user.UserId,
+                        LoginType = user.LoginType,
+                    };
+
+                    if (user is IdentifiedUserSource identifiedUserSource)
+                    {
+                        createdSSOUser.ManicTimeAccountBySourceId = identifiedUserSource.ManicTimeAccountBySourceId;
+                    }
+
+                    newUser = createdSSOUser;
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException(nameof(user.LoginType), user.LoginType, null);
+            }
+
+            int? firstAdministratorUserId = _globalAppSettings.IsChinaEdition && (_globalAppSettings.IsCloudServerEdition || !isFirstLoginEver)
+                ? null : newUser.Id;
+            int createdUserId = await _userDatabase.AddAsync(newUser, firstAdministratorUserId, cancellationToken).ConfigureAndResultAwait();
+            var createdUser = await _userDatabase.GetByIdAsync(createdUserId, cancellationToken).ConfigureAndResultAwait();
+            return createdUser;
+        }
+
+        public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+        {
+            await using var scope = _multitenancySettings.EnterTemporaryAdminAccessScope(); // It can be Query Caller impersonated at this point. So we cannot read UserDatabase directly.
+            var serverUser = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAndResultAwait();
+            if (serverUser == null)
+            {
+                return null;
+            }
+
+            await _userDatabase.SetIsLockedAsync(serverUser.User.Id, null, cancellationToken).ConfigureAndResultAwait();
+            return serverUser.User;
+        }
+
+        public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+        {
+            await using var scope = _multitenancySettings.EnterTemporaryAdminAccessScope(); // It can be Query Caller impersonated at this point. So we cannot read UserDatabase directly.
+            var serverUser = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAndResultAwait();
+            if (serverUser == null)
+            {
+                return null;
+            }
+
+            await _userDatabase.SetIsLockedAsync(serverUser.User.Id, DateTimeOffset.UtcNow.DateTime, cancellationToken)
+                .ConfigureAndResultAwait();
+            return serverUser.User;
+        }
+
+        public async Task<ServerUser?> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
+        {
+            var serverUser = await GetOrCreateUserAsync(manicTimeUser, cancellationToken).ConfigureAndResultAwait();
+            if (serverUser == null)
+            {
+                return null;
+            }
+
+            var noreply = _globalAppSettings.GetEmailSettings().MailSettings.NoReply;
+            await _notificationService.SendPasswordResetLinkAsync("Reset Password", "No details",
+                    manicTimeUser.Email ?? serverUser.User.Email ?? string.Empty, $"{noreply.DisplayName} <{noreply.Address}>", cancellationToken)
+                .ConfigureAndResultAwait();
+
+            return serverUser.User;
+        }
+
+        public async Task<ServerUser?> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
+        {
+            var serverUser = await GetOrCreateUserAsync(manicTimeUser, cancellationToken).ConfigureAndResultAwait();
+            if (serverUser == null)
+            {
+                return null;
+            }
+
+            await _userDatabase.SetPasswordHashAsync(serverUser.User.Id, _passwordHasher.Hash(manicTimeUser.Password),
+                    cancellationToken)
+                .ConfigureAndResultAwait();
+
+            return serverUser.User;
+        }
+    }
+}
