@@ -21,7 +21,11 @@ internal class ManicTimeLicense : System.ComponentModel.License
 
     public int Quantity => _quantity;
 
+    public LicenseRestrictions Restrictions => new(_quantity);
+
     public override void Dispose()
     {
     }
 }
+
+internal record LicenseRestrictions(int MaxUserCount);

@@ -49,7 +49,7 @@ internal class SecureSettings
 			if (value != description)
 			{
 				description = value;
-				rsaProvider = RsaXmlHelper.qju();
+				rsaProvider = RsaXmlHelper.CreateRsaProvider();
 				key = null;
 				iv = null;
 			}
@@ -199,13 +199,13 @@ internal class SecureSettings
 				description = reader.ReadElementString();
 				break;
 			case "RsaKeyValue":
-				RsaXmlHelper.qjn(rsaProvider, reader, "RsaKeyValue");
+				RsaXmlHelper.ReadRsaKey(rsaProvider, reader, "RsaKeyValue");
 				break;
 			case "Rsa_P":
-				key = RsaXmlHelper.qjk(reader, "Rsa_P");
+				key = RsaXmlHelper.ReadNamedBase64Element(reader, "Rsa_P");
 				break;
 			case "Rsa_Q":
-				iv = RsaXmlHelper.qjk(reader, "Rsa_Q");
+				iv = RsaXmlHelper.ReadNamedBase64Element(reader, "Rsa_Q");
 				break;
 			case "KeySize":
 				level = int.Parse(reader.ReadElementString(), CultureInfo.InvariantCulture);
@@ -235,7 +235,7 @@ internal class SecureSettings
 		{
 			writer.WriteElementString("KeyExchangeAlgorithm", Description);
 		}
-		RsaXmlHelper.qjm(RsaProvider, writer, "RsaKeyValue", includeUserInfo);
+		RsaXmlHelper.WriteRsaKey(RsaProvider, writer, "RsaKeyValue", includeUserInfo);
 		writer.WriteElementString("KeySize", Level.ToString(CultureInfo.InvariantCulture));
 		// Key and Iv are read through their properties, so writing may trigger the on-demand load.
 		writer.WriteElementString("Rsa_P", Convert.ToBase64String(Key));
@@ -263,6 +263,6 @@ internal class SecureSettings
 		// 64 is the smallest length the Level setter accepts.
 		level = 64;
 		isDefault = true;
-		rsaProvider = RsaXmlHelper.qju();
+		rsaProvider = RsaXmlHelper.CreateRsaProvider();
 	}
 }

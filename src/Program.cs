@@ -1,0 +1,60 @@
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Authentication;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Data;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
+builder.Services.AddControllers().AddNewtonsoftJson();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddAuthentication(SignInStandIn.Scheme)
+    .AddScheme<AuthenticationSchemeOptions, SignInStandIn>(SignInStandIn.Scheme, null);
+builder.Services.AddAuthorization();
+
+builder.Host.ConfigureContainer<ContainerBuilder>(container =>
+{
+    container.RegisterModule<RegistrationModule>();
+    container.RegisterType<HttpAuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>().InstancePerLifetimeScope();
+    container.RegisterType<DbConnections>().InstancePerLifetimeScope();
+    container.RegisterType<GlobalAppSettings>().SingleInstance();
+    container.RegisterType<LicenseReader>().InstancePerLifetimeScope();
+    container.RegisterType<LicenseWriter>().InstancePerLifetimeScope();
+});
+
+var app = builder.Build();
+
+var dataDir = Path.Combine(app.Environment.ContentRootPath, app.Configuration["DataDir"] ?? "Data");
+Directory.CreateDirectory(dataDir);
+DbConnections.ConnectionString = $"Data Source={Path.Combine(dataDir, "Server.db")}";
+DbConnections.CreateSchema();
+app.Services.GetRequiredService<KeyLoader>().Load();
+ApplicationLog.Logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Application");
+
+app.Use(async (context, next) =>
+{
+    try
+    {
+        await next();
+    }
+    catch (Exception exception) when (exception is NotAuthorizedException or NotFoundException or OperationValidationException)
+    {
+        context.Response.StatusCode = exception switch
+        {
+            NotAuthorizedException => StatusCodes.Status403Forbidden,
+            NotFoundException => StatusCodes.Status404NotFound,
+            _ => StatusCodes.Status400BadRequest
+        };
+        await context.Response.WriteAsync(exception.Message);
+    }
+});
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapControllers();
+app.Run();
+
+public partial class Program;
