@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Users;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
@@ -21,7 +22,8 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule<RegistrationModule>();
     container.RegisterType<HttpAuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>().InstancePerLifetimeScope();
     container.RegisterType<DbConnections>().InstancePerLifetimeScope();
-    container.RegisterType<GlobalAppSettings>().SingleInstance();
+    container.RegisterType<GlobalAppSettings>().InstancePerLifetimeScope();
+    container.RegisterType<UserDatabase>().As<IUserDatabase>().InstancePerLifetimeScope();
     container.RegisterType<LicenseReader>().InstancePerLifetimeScope();
     container.RegisterType<LicenseWriter>().InstancePerLifetimeScope();
 });
