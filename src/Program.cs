@@ -2,11 +2,17 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
 using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Server.Tagging;
+using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
@@ -19,11 +25,16 @@ builder.Services.AddAuthorization();
 builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 {
     container.RegisterModule<RegistrationModule>();
+    container.RegisterModule<MyTimelinesModule>();
     container.RegisterType<HttpAuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>().InstancePerLifetimeScope();
     container.RegisterType<DbConnections>().InstancePerLifetimeScope();
     container.RegisterType<GlobalAppSettings>().SingleInstance();
     container.RegisterType<LicenseReader>().InstancePerLifetimeScope();
     container.RegisterType<LicenseWriter>().InstancePerLifetimeScope();
+    container.RegisterType<TimelineService>().As<ITimelineService>().InstancePerLifetimeScope();
+    container.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
+    container.RegisterType<TagImportService>().InstancePerLifetimeScope();
+    container.RegisterType<TimelineLockService>().SingleInstance();
 });
 
 var app = builder.Build();
