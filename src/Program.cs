@@ -2,11 +2,17 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
 using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Server.Tagging;
+using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -20,12 +26,17 @@ builder.Services.AddAuthorization();
 builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 {
     container.RegisterModule<RegistrationModule>();
+    container.RegisterModule<MyTimelinesModule>();
     container.RegisterType<HttpAuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>().InstancePerLifetimeScope();
     container.RegisterType<DbConnections>().InstancePerLifetimeScope();
     container.RegisterType<GlobalAppSettings>().InstancePerLifetimeScope();
     container.RegisterType<UserDatabase>().As<IUserDatabase>().InstancePerLifetimeScope();
     container.RegisterType<LicenseReader>().InstancePerLifetimeScope();
     container.RegisterType<LicenseWriter>().InstancePerLifetimeScope();
+    container.RegisterType<TimelineService>().As<ITimelineService>().InstancePerLifetimeScope();
+    container.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
+    container.RegisterType<TagImportService>().InstancePerLifetimeScope();
+    container.RegisterType<TimelineLockService>().SingleInstance();
 });
 
 var app = builder.Build();
