@@ -4,13 +4,22 @@ using Microsoft.AspNetCore.Authentication;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Data;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Tagging;
 using Oblatix.ManicTime.Server.Timelines;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
@@ -37,6 +46,13 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
     container.RegisterType<TagImportService>().InstancePerLifetimeScope();
     container.RegisterType<TimelineLockService>().SingleInstance();
+    container.RegisterType<UserService>().AsSelf().As<IUserService>().InstancePerLifetimeScope();
+    container.RegisterTypes(typeof(ServerRoleDatabase), typeof(TeamDatabase), typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(PasswordHasher),
+        typeof(ScreenshotsDiagnosticsService), typeof(TokenGenerator), typeof(NotificationService), typeof(TagCombinationListDatabase),
+        typeof(AnnualLeaveDatabase), typeof(ErrorHelper)).InstancePerLifetimeScope();
+    container.RegisterType<DirectoryWindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+    container.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().SingleInstance();
+    container.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().InstancePerLifetimeScope();
 });
 
 var app = builder.Build();

@@ -80,6 +80,19 @@ public sealed class DbConnections : IDisposable
     public Task<bool> DeleteAsync(string collection, string id, CancellationToken cancellationToken = default) =>
         Task.FromResult(Execute("DELETE FROM Documents WHERE Collection = $c AND Id = $i", ("$c", collection), ("$i", id)) > 0);
 
+    /// <summary>Deletes the collection's rows whose JSON property equals the value; all of them when no property is given.</summary>
+    public Task<int> DeleteWhereAsync(string collection, string? property = null, object? value = null, CancellationToken cancellationToken = default) =>
+        Task.FromResult(property == null
+            ? Execute("DELETE FROM Documents WHERE Collection = $c", ("$c", collection))
+            : Execute("DELETE FROM Documents WHERE Collection = $c AND json_extract(Json, '$.' || $p) = $v", ("$c", collection), ("$p", property), ("$v", value!)));
+
+    /// <summary>For the static stores: the same file through the static connection string.</summary>
+    public static async Task<int> DeleteWhereStaticAsync(string collection, string property, object value)
+    {
+        using var db = new DbConnections();
+        return await db.DeleteWhereAsync(collection, property, value).ConfigureAwait(false);
+    }
+
     public void Dispose()
     {
         _transaction?.Dispose();

@@ -17,10 +17,4 @@ public static class CustomWorkTimeSettings
 
     public static void SetWorkTimeCustomWorkTime(this GlobalAppSettingsUpdater updater, List<CustomWorkTime> customWorkTimes) =>
         updater.Set(Key, customWorkTimes);
-
-    public static void RemoveRange<T>(this List<T> list, IEnumerable<T> items)
-    {
-        foreach (var item in items)
-            list.Remove(item);
-    }
 }

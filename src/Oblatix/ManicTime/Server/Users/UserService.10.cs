@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.Web;
 
 namespace Oblatix.ManicTime.Server.Users;
 
@@ -93,14 +92,4 @@ public partial class UserService : IUserService
         }
     }
 
-    public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users,
-        CancellationToken cancellationToken)
-    {
-        using var _ = Profiler.Task("UserService.UpdateNamesFromActiveDirectory");
-
-        foreach (var user in users)
-        {
-            await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
-        }
-    }
 }

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Server.Users;
 
-using Oblatix.ManicTime.Server.Mail;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;

@@ -10,18 +10,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-        {
-            using var profiler = Profiler.Task("UserService.GetOrCreateUsersAsync");
-            List<ServerUser> users = new List<ServerUser>();
-            foreach (var user in userSources)
-            {
-                var result = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAwait(false);
-                users.Add(result.ServerUser);
-            }
-            return users.ToArray();
-        }
-
         /// <summary>
         /// Checks if there is enough space to add this new user.
         /// </summary>
@@ -53,14 +41,5 @@ namespace Oblatix.ManicTime.Server.Users
         }
 
 
-        public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-        {
-            using var profiler = Profiler.Task("UserService.RemoveAllDeletedUserReferences");
-            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
-            foreach (var user in users.Where(a => a.Deleted))
-            {
-                await RemoveAllUserReferencesAsync(user, cancellationToken);
-            }
-        }
     }
 }

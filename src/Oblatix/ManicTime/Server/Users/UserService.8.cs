@@ -1,7 +1,6 @@
 using Autofac;
 using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.Leaves;
 using Oblatix.ManicTime.Server.MultiTenancy;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Screenshots;
@@ -11,7 +10,6 @@ using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTimeServer.Roles;
 using System;
 using System.Linq;
 using System.Threading;
@@ -30,7 +28,7 @@ namespace Oblatix.ManicTime.Server.Users
 			// work-time settings, screenshots and settings below run outside it.
 			using (var __ = _userContextScopeFactory.Create(userContext))
 			{
-				await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+				await DeleteAllUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 				await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 				await _leaveService.DeleteAllForUserAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 				await _notificationService.DeleteAllForUser(user.UserId, cancellationToken).ConfigureAwait(false);
@@ -59,7 +57,7 @@ namespace Oblatix.ManicTime.Server.Users
 				}
 			}
 
-			await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+			await ClearAllUserCustomWorkTimesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
 			await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 			using (var globalSettings = await _globalAppSettings.GetUpdaterAsync([new SettingsScope("User", user.UserId.ToString())], null, cancellationToken).ConfigureAwait(false))

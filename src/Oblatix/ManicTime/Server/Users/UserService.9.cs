@@ -1,11 +1,6 @@
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings.ChangeEvents;
-using Oblatix.ManicTime.Shared.Email;
-using Oblatix.ManicTime.Shared.IO;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Reactive;
-using Oblatix.ManicTime.Shared.Server;
 using Oblatix.ManicTime.Shared.Settings;
 using Oblatix.ManicTime.Shared.Users;
 using System.Security.Cryptography;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.Versioning;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
@@ -44,6 +45,7 @@ namespace Oblatix.ManicTime.Server.Users
         private readonly TagCombinationListDatabase _tagCombinationListDatabase;
         private readonly AnnualLeaveDatabase _annualLeaveDatabase;
         private readonly LicenseReader _licenseReader;
+        private readonly DbConnections _connections;
         private readonly AsyncLockWithKey _getOrCreateUserLock = new(useReaderWriterLock: true);
 
         public bool CanEditUsers => true;
@@ -87,6 +89,7 @@ namespace Oblatix.ManicTime.Server.Users
             _tagCombinationListDatabase = tagCombinationListDatabase;
             _annualLeaveDatabase = annualLeaveDatabase;
             _licenseReader = serviceProvider.GetRequiredService<LicenseReader>();
+            _connections = serviceProvider.GetRequiredService<DbConnections>();
         }
 
         /// <summary>
@@ -237,23 +240,6 @@ namespace Oblatix.ManicTime.Server.Users
             return users.Where(u => u != null).ToArray()!;
         }
 
-        public async Task<GetOrCreateUserResult?> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            await using var scope1 = _multitenancySettings.EnterTemporaryAdminAccessScope(); // It can be Query Caller impersonated at this point. So we cannot read UserDatabase directly.
-            await using var getOrCreateLockScope = await _getOrCreateUserLock.EnterLockAsync(cancellationToken).ConfigureAndResultAwait();
-
-            await using var scope2 = _multitenancySettings.EnterTemporaryAdminAccessScope(); // Must be here after obtaining getOrCreateLockScope, otherwise it would impersonate with own user and not release ourselves - which would cause a deadlock.
-            cancellationToken.ThrowIfCancellationRequested();
-            if (await GetAsync(userSource, cancellationToken).ConfigureAndResultAwait() is { } user)
-            {
-                return new GetOrCreateUserResult(user, false);
-            }
-
-            cancellationToken.ThrowIfCancellationRequested();
-            var createdUser = await CreateUserAsync(userSource, cancellationToken).ConfigureAndResultAwait();
-            return new GetOrCreateUserResult(createdUser, true);
-        }
-
         private async Task<ServerUser> UpdateUserFreeVersionExpiration(ServerUser user)
         {
             if (!_licenseReader.TryGetLicense(out var license))
@@ -283,190 +269,5 @@ namespace Oblatix.ManicTime.Server.Users
             return user;
         }
 
-        public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            switch (userSource.LoginType)
-            {
-                case LoginType.UauthenticatedLocal:
-                case LoginType.Token:
-                case LoginType.DemoUsersGeneratedByLanrenia:
-                case LoginType.SingleSignOnWithAzureEntraId:
-                case LoginType.LanreniaSso:
-                case LoginType.SingleSignOnWithOpenId:
-                    return await _userDatabase.GetByUserSourceOrNullAsync(userSource, cancellationToken).ConfigureAndResultAwait();
-
-                case LoginType.Windows:
-                {
-                    if (!(userSource is WindowsUserSource windowsUserSource))
-                    {
-                        throw new ArgumentException($"User is not of type {typeof(WindowsUserSource).Name}");
-                    }
-
-                    try
-                    {
-                        var existing = await _userDatabase.GetByUserSourceOrNullAsync(userSource, cancellationToken).ConfigureAndResultAwait();
-                        var result = await _windowsUserFinder.GetBySidAsync(windowsUserSource, cancellationToken).ConfigureAndResultAwaitIgnoringCancellation();
-                        if (result != null)
-                        {
-                            result = result with { UserType = result.UserType == UnauthenticatedUserType.Cloud ? UnauthenticatedUserType.CloudSso : result.UserType };
-                        }
-
-                        result = result ?? ServerUser.CreateDebugIfEnabled(LoginType.Windows, _logger);
-                        if (result != null)
-                        {
-                            if (existing == null)
-                            {
-                                await _userDatabase.UpdateUserNameAsync(result.Id, result.FirstName, result.LastName, cancellationToken).ConfigureAndResultAwait();
-                            }
-                        }
-
-                        return result;
-                    }
-                    catch (Exception)
-                    {
-                        // ignored
-                    }
-
-                    return null;
-                }
-                default:
-                    throw new ArgumentOutOfRangeException(nameof(userSource.LoginType), userSource.LoginType, null);
-            }
-
-        }
-
-        public async Task<ServerUser> CreateUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            var isFirstLoginEver = await _userDatabase.IsEmptyAsync(cancellationToken).ConfigureAndResultAwaitIgnoringCancellation();
-            ServerUser newUser;
-            switch (user.LoginType)
-            {
-                case LoginType.Token:
-                case LoginType.UauthenticatedLocal:
-                    newUser = new ServerUser { Name = user.Username, FirstName = user.FirstName, LastName = user.LastName };
-                    break;
-                case LoginType.Windows:
-                    switch (user)
-                    {
-                        case WindowsUserSource windowsUserSource:
-                        {
-                            var existing = await _userDatabase.GetByUserSourceOrNullAsync(user, cancellationToken).ConfigureAndResultAwaitIgnoringCancellation();
-                            if (existing is not null)
-                            {
-                                newUser = existing;
-                            }
-                            else
-                            {
-                                newUser = windowsUserSource.Domain == Environment.MachineName
-                                          && await _windowsUserFinder.GetByUsernameAsync(windowsUserSource.Username, cancellationToken).ConfigureAndResultAwaitIgnoringCancellation() is { } existingLocalUser
-                                    ? existingLocalUser
-                                    : await _windowsUserFinder.GetBySidAsync(windowsUserSource, cancellationToken).ConfigureAndResultAwaitIgnoringCancellation()
-                                      ?? new ServerUser { Name = windowsUserSource.Username };
-                            }
-
-                            break;
-                        }
-                        default:
-                            throw new InvalidOperationException(
-                                $"Attempted to create a windows user from an unexpected type of userSource: {user?.GetType().Name}");
-                    }
-                    break;
-                case LoginType.DemoUsersGeneratedByLanrenia:
-                    newUser = new ServerUser
-                    {
-                        Name = user.Username,
-                        FirstName = user.FirstName,
-                        LastName = user.LastName,
-                        UserSourceInfo = user.UserId,
-                        LoginType = LoginType.DemoUsersGeneratedByLanrenia
-                    };
-                    break;
-                case LoginType.LanreniaSso:
-                case LoginType.SingleSignOnWithAzureEntraId:
-                case LoginType.SingleSignOnWithOpenId:
-                    var createdSSOUser = new ServerUser
-                    {
-                        Name = user.Username,
-                        FirstName = user.FirstName,
-                        LastName = user.LastName,
-                        UserSourceInfo = user.UserId,
-                        LoginType = user.LoginType,
-                    };
-
-                    if (user is IdentifiedUserSource identifiedUserSource)
-                    {
-                        createdSSOUser.ManicTimeAccountBySourceId = identifiedUserSource.ManicTimeAccountBySourceId;
-                    }
-
-                    newUser = createdSSOUser;
-                    break;
-                default:
-                    throw new ArgumentOutOfRangeException(nameof(user.LoginType), user.LoginType, null);
-            }
-
-            int? firstAdministratorUserId = _globalAppSettings.IsChinaEdition && (_globalAppSettings.IsCloudServerEdition || !isFirstLoginEver)
-                ? null : newUser.Id;
-            int createdUserId = await _userDatabase.AddAsync(newUser, firstAdministratorUserId, cancellationToken).ConfigureAndResultAwait();
-            var createdUser = await _userDatabase.GetByIdAsync(createdUserId, cancellationToken).ConfigureAndResultAwait();
-            return createdUser;
-        }
-
-        public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            await using var scope = _multitenancySettings.EnterTemporaryAdminAccessScope(); // It can be Query Caller impersonated at this point. So we cannot read UserDatabase directly.
-            var serverUser = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAndResultAwait();
-            if (serverUser == null)
-            {
-                return null;
-            }
-
-            await _userDatabase.SetIsLockedAsync(serverUser.User.Id, null, cancellationToken).ConfigureAndResultAwait();
-            return serverUser.User;
-        }
-
-        public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            await using var scope = _multitenancySettings.EnterTemporaryAdminAccessScope(); // It can be Query Caller impersonated at this point. So we cannot read UserDatabase directly.
-            var serverUser = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAndResultAwait();
-            if (serverUser == null)
-            {
-                return null;
-            }
-
-            await _userDatabase.SetIsLockedAsync(serverUser.User.Id, DateTimeOffset.UtcNow.DateTime, cancellationToken)
-                .ConfigureAndResultAwait();
-            return serverUser.User;
-        }
-
-        public async Task<ServerUser?> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-        {
-            var serverUser = await GetOrCreateUserAsync(manicTimeUser, cancellationToken).ConfigureAndResultAwait();
-            if (serverUser == null)
-            {
-                return null;
-            }
-
-            var noreply = _globalAppSettings.GetEmailSettings().MailSettings.NoReply;
-            await _notificationService.SendPasswordResetLinkAsync("Reset Password", "No details",
-                    manicTimeUser.Email ?? serverUser.User.Email ?? string.Empty, $"{noreply.DisplayName} <{noreply.Address}>", cancellationToken)
-                .ConfigureAndResultAwait();
-
-            return serverUser.User;
-        }
-
-        public async Task<ServerUser?> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-        {
-            var serverUser = await GetOrCreateUserAsync(manicTimeUser, cancellationToken).ConfigureAndResultAwait();
-            if (serverUser == null)
-            {
-                return null;
-            }
-
-            await _userDatabase.SetPasswordHashAsync(serverUser.User.Id, _passwordHasher.Hash(manicTimeUser.Password),
-                    cancellationToken)
-                .ConfigureAndResultAwait();
-
-            return serverUser.User;
-        }
     }
 }

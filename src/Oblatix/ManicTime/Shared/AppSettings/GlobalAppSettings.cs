@@ -49,6 +49,9 @@ public class GlobalAppSettings(IConfiguration configuration)
 public class GlobalAppSettingsSnapshot(Dictionary<string, JToken> values, IConfiguration configuration)
 {
     public T? Get<T>(string key) => values.TryGetValue(key, out var value) ? value.ToObject<T>() : configuration.GetValue<T>(key);
+
+    /// <summary>The store's value, else the AuthenticationType setting (default ManicTime).</summary>
+    public string AuthenticationType() => Get<string>("AuthenticationType") ?? "ManicTime";
 }
 
 public sealed class GlobalAppSettingsUpdater(SettingsScope scope, Dictionary<string, JToken> values) : IDisposable
@@ -81,11 +84,4 @@ public sealed class GlobalAppSettingsUpdater(SettingsScope scope, Dictionary<str
     public void Dispose()
     {
     }
-}
-
-public static class GlobalAppSettingsExtensions
-{
-    /// <summary>The store's value, else the AuthenticationType setting (default ManicTime).</summary>
-    public static string AuthenticationType(this GlobalAppSettingsSnapshot snapshot) =>
-        snapshot.Get<string>("AuthenticationType") ?? "ManicTime";
 }
