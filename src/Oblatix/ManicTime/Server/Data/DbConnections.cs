@@ -72,7 +72,7 @@ public sealed class DbConnections : IDisposable
 
     public Task SaveAsync<T>(string collection, string id, T value, CancellationToken cancellationToken = default)
     {
-        Execute("INSERT OR REPLACE INTO Documents(Collection, Id, Json) VALUES($c, $i, $j)",
+        Execute("INSERT INTO Documents(Collection, Id, Json) VALUES($c, $i, $j) ON CONFLICT(Collection, Id) DO UPDATE SET Json = excluded.Json",
             ("$c", collection), ("$i", id), ("$j", JsonConvert.SerializeObject(value)));
         return Task.CompletedTask;
     }

@@ -22,7 +22,7 @@ public enum DeleteOptions
 /// The global settings store, kept in the Documents table (one collection per scope, one row per
 /// key); values read from the configuration where the store holds none.
 /// </summary>
-public class GlobalAppSettings(IConfiguration configuration)
+public class GlobalAppSettings(IConfiguration configuration, DbConnections connections)
 {
     public GlobalAppSettingsSnapshot GetSnapshot() => new(Load([SettingsScope.Global]), configuration);
 
@@ -32,15 +32,14 @@ public class GlobalAppSettings(IConfiguration configuration)
     public Task<GlobalAppSettingsUpdater> GetUpdaterAsync(IEnumerable<SettingsScope>? scopes = null, string? changedBy = null, CancellationToken cancellationToken = default)
     {
         var scope = scopes?.LastOrDefault() ?? SettingsScope.Global;
-        return Task.FromResult(new GlobalAppSettingsUpdater(scope, Load([scope])));
+        return Task.FromResult(new GlobalAppSettingsUpdater(scope, Load([scope]), connections));
     }
 
-    private static Dictionary<string, JToken> Load(SettingsScope[] scopes)
+    private Dictionary<string, JToken> Load(SettingsScope[] scopes)
     {
-        using var db = new DbConnections();
         var values = new Dictionary<string, JToken>();
         foreach (var scope in scopes)
-            foreach (var setting in db.GetAllAsync<KeyValuePair<string, JToken>>(scope.Collection).Result)
+            foreach (var setting in connections.GetAllAsync<KeyValuePair<string, JToken>>(scope.Collection).Result)
                 values[setting.Key] = setting.Value;
         return values;
     }
@@ -54,7 +53,7 @@ public class GlobalAppSettingsSnapshot(Dictionary<string, JToken> values, IConfi
     public string AuthenticationType() => Get<string>("AuthenticationType") ?? "ManicTime";
 }
 
-public sealed class GlobalAppSettingsUpdater(SettingsScope scope, Dictionary<string, JToken> values) : IDisposable
+public sealed class GlobalAppSettingsUpdater(SettingsScope scope, Dictionary<string, JToken> values, DbConnections connections) : IDisposable
 {
     private readonly Dictionary<string, JToken> _original = new(values);
 
@@ -74,11 +73,10 @@ public sealed class GlobalAppSettingsUpdater(SettingsScope scope, Dictionary<str
     /// <summary>Changes take effect only here.</summary>
     public async Task CommitAsync(CancellationToken cancellationToken)
     {
-        using var db = new DbConnections();
         foreach (var key in _original.Keys.Except(values.Keys))
-            await db.DeleteAsync(scope.Collection, key, cancellationToken).ConfigureAwait(false);
+            await connections.DeleteAsync(scope.Collection, key, cancellationToken).ConfigureAwait(false);
         foreach (var (key, value) in values)
-            await db.SaveAsync(scope.Collection, key, new KeyValuePair<string, JToken>(key, value), cancellationToken).ConfigureAwait(false);
+            await connections.SaveAsync(scope.Collection, key, new KeyValuePair<string, JToken>(key, value), cancellationToken).ConfigureAwait(false);
     }
 
     public void Dispose()
