@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Tests;
 
@@ -18,6 +19,7 @@ public class TimelineTests
         var factory = new ServerFactory();
         using var scope = factory.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<DbConnections>();
+        scope.ServiceProvider.GetRequiredService<IUserDatabase>().SaveAsync(new ServerUser { UserId = 1, Username = "ann" }, default).Wait();
         if (serverTagTimeline)
             Save(db, "server", "ServerTags", Shared);
         Save(db, "tags", "Tags", Shared, Other);
@@ -38,7 +40,7 @@ public class TimelineTests
     {
         using var factory = Start();
         var rows = JArray.Parse(await factory.Client().GetStringAsync("/ui-api/mytimelines"));
-        Assert.Equal(["server:False", "tags:True"], rows.Select(r => $"{r["timelineKey"]}:{r["canMerge"]}"));
+        Assert.Equal(["ann:server:False", "ann:tags:True"], rows.Select(r => $"{r["username"]}:{r["timelineKey"]}:{r["canMerge"]}"));
 
         Assert.Equal(HttpStatusCode.OK, (await Merge(factory, "tags")).StatusCode);
         Assert.Equal([Shared, Other], Get(factory, "server")!.Tags);

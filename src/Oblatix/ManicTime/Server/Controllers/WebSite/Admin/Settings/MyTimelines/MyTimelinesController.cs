@@ -3,13 +3,14 @@ using Microsoft.AspNetCore.Mvc;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 
 [Authorize]
 [Route("ui-api/mytimelines")]
 public class MyTimelinesController(ITimelineService timelineService, ServerTagTimelineService serverTagTimelineService,
-    MyTimelinesControllerService myTimelinesControllerService, IAuthorizationTokenAccessor authorizationTokenAccessor) : Controller
+    MyTimelinesControllerService myTimelinesControllerService, IAuthorizationTokenAccessor authorizationTokenAccessor, IUserDatabase userDatabase) : Controller
 {
     [HttpGet]
     public async Task<TimelineViewModel[]> Get(CancellationToken cancellationToken)
@@ -21,6 +22,7 @@ public class MyTimelinesController(ITimelineService timelineService, ServerTagTi
             var serverTagTimeline = await serverTagTimelineService.GetServerTagTimelineAsync(timeline.OwnerId, cancellationToken);
             rows.Add(new TimelineViewModel
             {
+                Username = (await userDatabase.GetByIdOrNullAsync(timeline.OwnerId, cancellationToken))?.Username,
                 TimelineKey = timeline.TimelineKey,
                 SchemaName = timeline.Schema.Type.Name,
                 DisplayName = timeline.DisplayName,

@@ -1,11 +1,13 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Autofac;
 using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.Tagging;
+using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Tagging;
