@@ -83,7 +83,7 @@ public sealed class GlobalAppSettingsUpdater(SettingsScope scope, Dictionary<str
     }
 }
 
-public static class GlobalAppSettingsExtensions
+public static partial class GlobalAppSettingsExtensions
 {
     /// <summary>The store's value, else the AuthenticationType setting (default ManicTime).</summary>
     public static string AuthenticationType(this GlobalAppSettingsSnapshot snapshot) =>

@@ -17,7 +17,6 @@ using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.UserSettings.Dto;
 using Oblatix.ManicTime.Shared.Xml;
 using Microsoft.AspNetCore.Http;
-using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete
 {
