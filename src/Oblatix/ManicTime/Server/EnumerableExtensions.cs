@@ -18,5 +18,17 @@ namespace Oblatix.ManicTime.Server
         {
             return collection == null || collection.Count == 0;
         }
+
+        /// <summary>
+        /// Returns every item whose key another item shares.
+        /// </summary>
+        public static IEnumerable<T> DuplicatesBy<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector) =>
+            source.GroupBy(keySelector).Where(group => group.Count() > 1).SelectMany(group => group);
+
+        /// <summary>
+        /// Starts the selector for every item at once and returns all results in the source's order.
+        /// </summary>
+        public static Task<TResult[]> SelectConcurrentlyAsyncEx<TSource, TResult>(this IEnumerable<TSource> source, Func<TSource, Task<TResult>> selector) =>
+            Task.WhenAll(source.Select(selector));
     }
 }
