@@ -28,8 +28,8 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
 builder.Services.AddControllers().AddNewtonsoftJson();
 builder.Services.AddHttpContextAccessor();
-builder.Services.AddAuthentication(SignInStandIn.Scheme)
-    .AddScheme<AuthenticationSchemeOptions, SignInStandIn>(SignInStandIn.Scheme, null);
+builder.Services.AddAuthentication(SignInStandIn.Name)
+    .AddScheme<AuthenticationSchemeOptions, SignInStandIn>(SignInStandIn.Name, null);
 builder.Services.AddAuthorization();
 
 builder.Host.ConfigureContainer<ContainerBuilder>(container =>

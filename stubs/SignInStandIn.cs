@@ -9,20 +9,20 @@ using Microsoft.Extensions.Options;
 public class SignInStandIn(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
     : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
-    public const string Scheme = "Basic";
+    public const string Name = "Basic";
 
     protected override Task<AuthenticateResult> HandleAuthenticateAsync()
     {
         var header = Request.Headers.Authorization.ToString();
-        if (!header.StartsWith(Scheme + " ", StringComparison.OrdinalIgnoreCase))
+        if (!header.StartsWith(Name + " ", StringComparison.OrdinalIgnoreCase))
             return Task.FromResult(AuthenticateResult.NoResult());
 
-        var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header[(Scheme.Length + 1)..].Trim()));
+        var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header[(Name.Length + 1)..].Trim()));
         var name = credentials.Split(':')[0];
         if (name.Length == 0)
             return Task.FromResult(AuthenticateResult.Fail("No user name."));
 
-        var identity = new ClaimsIdentity([new Claim(ClaimTypes.Name, name)], Scheme);
-        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme)));
+        var identity = new ClaimsIdentity([new Claim(ClaimTypes.Name, name)], Name);
+        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Name)));
     }
 }

@@ -64,7 +64,7 @@ public sealed class DbConnections : IDisposable
 
     public Task<T[]> GetAllAsync<T>(string collection, CancellationToken cancellationToken = default) =>
         Task.FromResult(Query("SELECT Json FROM Documents WHERE Collection = $c ORDER BY rowid", ("$c", collection))
-            .Select(JsonConvert.DeserializeObject<T>).ToArray()!);
+            .Select(row => JsonConvert.DeserializeObject<T>(row)!).ToArray());
 
     public Task<T?> GetAsync<T>(string collection, string id, CancellationToken cancellationToken = default) =>
         Task.FromResult(Query("SELECT Json FROM Documents WHERE Collection = $c AND Id = $i", ("$c", collection), ("$i", id))
