@@ -37,17 +37,12 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule<RegistrationModule>();
     container.RegisterModule<MyTimelinesModule>();
     container.RegisterType<HttpAuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>().InstancePerLifetimeScope();
-    container.RegisterType<DbConnections>().InstancePerLifetimeScope();
-    container.RegisterType<GlobalAppSettings>().InstancePerLifetimeScope();
     container.RegisterType<UserDatabase>().As<IUserDatabase>().InstancePerLifetimeScope();
-    container.RegisterType<LicenseReader>().InstancePerLifetimeScope();
-    container.RegisterType<LicenseWriter>().InstancePerLifetimeScope();
     container.RegisterType<TimelineService>().As<ITimelineService>().InstancePerLifetimeScope();
-    container.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
-    container.RegisterType<TagImportService>().InstancePerLifetimeScope();
     container.RegisterType<TimelineLockService>().SingleInstance();
     container.RegisterType<UserService>().AsSelf().As<IUserService>().InstancePerLifetimeScope();
-    container.RegisterTypes(typeof(ServerRoleDatabase), typeof(TeamDatabase), typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(PasswordHasher),
+    container.RegisterTypes(typeof(DbConnections), typeof(GlobalAppSettings), typeof(LicenseReader), typeof(LicenseWriter), typeof(ServerTagTimelineService),
+        typeof(TagImportService), typeof(ServerRoleDatabase), typeof(TeamDatabase), typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(PasswordHasher),
         typeof(ScreenshotsDiagnosticsService), typeof(TokenGenerator), typeof(NotificationService), typeof(TagCombinationListDatabase),
         typeof(AnnualLeaveDatabase), typeof(ErrorHelper)).InstancePerLifetimeScope();
     container.RegisterType<DirectoryWindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();

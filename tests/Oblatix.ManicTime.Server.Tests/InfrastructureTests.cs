@@ -1,5 +1,7 @@
 using System.Net;
 using System.Xml.Linq;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.Data;
 
 namespace Oblatix.ManicTime.Server.Tests;
 
@@ -45,5 +47,29 @@ public class InfrastructureTests
         ElementCipher.SetKey(new byte[32]);
         ElementCipher.SetIv(new byte[16]);
         Assert.True(XNode.DeepEquals(element, ElementCipher.DecryptElement(ElementCipher.EncryptElement(element))));
+    }
+
+    [Fact]
+    public async Task Only_the_outermost_commit_commits_and_an_uncommitted_transaction_rolls_back()
+    {
+        using var factory = new ServerFactory();
+        using (var scope = factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<DbConnections>();
+            using (db.BeginDbTransaction())
+            {
+                var inner = db.BeginDbTransaction();
+                await db.SaveAsync("Test", "1", 1);
+                await db.CommitAndDisposeAsync(inner, default);
+            }
+
+            Assert.Null(await db.GetAsync<int?>("Test", "1"));
+            var transaction = db.BeginDbTransaction();
+            await db.SaveAsync("Test", "2", 2);
+            await db.CommitAndDisposeAsync(transaction, default);
+        }
+
+        using var other = new DbConnections();
+        Assert.Equal(2, await other.GetAsync<int?>("Test", "2"));
     }
 }
