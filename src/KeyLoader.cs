@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Oblatix.ManicTime.Server.Data;
 
 /// <summary>
 /// Loads the server's TripleDES key and IV from their file in DataDir, creating them on the first
@@ -6,7 +7,7 @@ using System.Security.Cryptography;
 /// </summary>
 internal class KeyLoader(IConfiguration configuration, IHostEnvironment environment)
 {
-    public string KeyFile => Path.Combine(environment.ContentRootPath, configuration["DataDir"] ?? "Data", "Server.key");
+    public string KeyFile => Path.Combine(DbConnections.DataDir(configuration, environment), "Server.key");
 
     public void Load()
     {

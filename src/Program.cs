@@ -52,7 +52,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 
 var app = builder.Build();
 
-var dataDir = Path.Combine(app.Environment.ContentRootPath, app.Configuration["DataDir"] ?? "Data");
+var dataDir = DbConnections.DataDir(app.Configuration, app.Environment);
 Directory.CreateDirectory(dataDir);
 DbConnections.ConnectionString = $"Data Source={Path.Combine(dataDir, "Server.db")}";
 DbConnections.CreateSchema();

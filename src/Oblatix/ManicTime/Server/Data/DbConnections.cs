@@ -12,6 +12,10 @@ public sealed class DbConnections : IDisposable
     /// <summary>Set at start from DataDir; the static stores reach the same file through it.</summary>
     public static string ConnectionString { get; set; } = "Data Source=Server.db";
 
+    /// <summary>The DataDir setting (default Data), relative to the content root.</summary>
+    public static string DataDir(IConfiguration configuration, IHostEnvironment environment) =>
+        Path.Combine(environment.ContentRootPath, configuration["DataDir"] ?? "Data");
+
     private readonly SqliteConnection _connection = new(ConnectionString);
     private SqliteTransaction? _transaction;
 

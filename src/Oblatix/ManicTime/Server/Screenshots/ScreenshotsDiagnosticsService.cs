@@ -1,10 +1,12 @@
+using Oblatix.ManicTime.Server.Data;
+
 namespace Oblatix.ManicTime.Server.Screenshots;
 
 /// <summary>Screenshots are kept under DataDir/Screenshots/&lt;userId&gt;.</summary>
 public class ScreenshotsDiagnosticsService(IConfiguration configuration, IHostEnvironment environment)
 {
     public string GetScreenshotsDirectory(string userId) =>
-        Path.Combine(environment.ContentRootPath, configuration["DataDir"] ?? "Data", "Screenshots", userId);
+        Path.Combine(DbConnections.DataDir(configuration, environment), "Screenshots", userId);
 
     public void DeleteScreenshotsDirectoryForUser(int userId)
     {
