@@ -1,3 +1,4 @@
+using System.DirectoryServices.AccountManagement;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
@@ -56,6 +57,7 @@ var dataDir = DbConnections.DataDir(app.Configuration, app.Environment);
 Directory.CreateDirectory(dataDir);
 DbConnections.ConnectionString = $"Data Source={Path.Combine(dataDir, "Server.db")}";
 DbConnections.CreateSchema();
+PrincipalContext.DirectoryFile = string.IsNullOrEmpty(app.Configuration["DirectoryFile"]) ? null : Path.Combine(app.Environment.ContentRootPath, app.Configuration["DirectoryFile"]!);
 app.Services.GetRequiredService<KeyLoader>().Load();
 ApplicationLog.Logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Application");
 

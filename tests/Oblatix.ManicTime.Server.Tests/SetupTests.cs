@@ -21,6 +21,14 @@ public class SetupTests
         return unlocked ? (await users.UnlockUserAsync(users.CreateUserSource(username, password: "pw", token: "tok", cookieSecret: "c", lockSecret: "lock"), default)).Token : null;
     }
 
+    /// <summary>The Windows domain's stand-in reads CORP\ann with the password "pw" from this file.</summary>
+    private static (string, string) DirectoryFile()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, """[{ "Domain": "CORP", "Username": "ann", "SecurityId": "S-1", "Password": "pw" }]""");
+        return ("DirectoryFile", file);
+    }
+
     private static async Task<string> PostAsync(HttpClient client, string url, FormUrlEncodedContent form, string fileName)
     {
         var response = await client.PostAsync(url, form);
@@ -44,17 +52,18 @@ public class SetupTests
             ((string?)file["paths"]!["dataDir"], (string?)file["server"]!["url"], (string?)file["server"]!["username"], (string?)file["server"]!["accessToken"], (string?)file["_override"]));
         Assert.Equal(token, (string?)JObject.Parse(await client.GetStringAsync("/ui-api/setup"))["server"]!["accessToken"]);
 
-        using var windows = new ServerFactory(("AuthenticationType", "Windows"));
+        using var windows = new ServerFactory(("AuthenticationType", "Windows"), DirectoryFile());
         client = windows.Client();
-        var form = new[] { ("serverUrl", "http://server"), ("clientUsername", "DOMAIN\\ann"), ("clientPassword", "secret"), ("updateClientPassword", "true") };
-        Assert.Equal("secret", (string?)JObject.Parse(await PostAsync(client, "/ui-api/setup", Form(form), "ManicTimeTrackerSettings.json"))["server"]!["password"]);
+        var form = new[] { ("serverUrl", "http://server"), ("clientUsername", "CORP\\ann"), ("clientPassword", "pw"), ("updateClientPassword", "true") };
+        Assert.Equal("pw", (string?)JObject.Parse(await PostAsync(client, "/ui-api/setup", Form(form), "ManicTimeTrackerSettings.json"))["server"]!["password"]);
         var stored = JObject.Parse(await client.GetStringAsync("/ui-api/setup"));
-        Assert.Equal("DOMAIN\\ann", (string?)stored["server"]!["username"]);
+        Assert.Equal("CORP\\ann", (string?)stored["server"]!["username"]);
         Assert.Null(stored["server"]!["password"]?.Value<string>());
         form = [.. form[..2], ("clientPassword", ""), ("updateClientPassword", "false")];
-        Assert.Equal("secret", (string?)JObject.Parse(await PostAsync(client, "/ui-api/setup", Form(form), "ManicTimeTrackerSettings.json"))["server"]!["password"]);
-        // The Windows check (PrincipalContext) is Windows-only and fails here.
-        Assert.Equal("1", await client.GetStringAsync("/ui-api/setup/checkUser?clientUsername=DOMAIN%5Cann&updateClientPassword=false"));
+        Assert.Equal("pw", (string?)JObject.Parse(await PostAsync(client, "/ui-api/setup", Form(form), "ManicTimeTrackerSettings.json"))["server"]!["password"]);
+        foreach (var (query, status) in new[] { ("clientPassword=pw&updateClientPassword=true", ClientValidStatus.Success),
+            ("clientPassword=wrong&updateClientPassword=true", ClientValidStatus.Invalid), ("updateClientPassword=false", ClientValidStatus.Success) })
+            Assert.Equal(query + ((int)status), query + await client.GetStringAsync($"/ui-api/setup/checkUser?clientUsername=CORP%5Cann&{query}"));
     }
 
     [Fact]
@@ -75,7 +84,7 @@ public class SetupTests
     [Fact]
     public async Task Setup_obsolete_post_returns_the_xml_and_get_returns_the_old_settings()
     {
-        using var factory = new ServerFactory();
+        using var factory = new ServerFactory(DirectoryFile());
         var client = factory.Client();
         (string, string)[] form =
         [
@@ -84,12 +93,12 @@ public class SetupTests
             ("trackingScheduleEnabled", "true"), ("trackingScheduleWeekdays", "1"), ("trackingScheduleWeekdays", "5"),
             ("trackingScheduleFrom", "8:00"), ("trackingScheduleTo", "17:30"), ("applicationTracking", "only"), ("applicationsList", "word.exe\r\n excel.exe \n"),
             ("webSiteTracking", "all"), ("password", "dbpw"), ("updatePassword", "true"),
-            ("logOnAs", "custom"), ("clientUsername", "DOMAIN\\ann"), ("clientPassword", "pw"), ("updateClientPassword", "true")
+            ("logOnAs", "custom"), ("clientUsername", "CORP\\ann"), ("clientPassword", "pw"), ("updateClientPassword", "true")
         ];
         var xml = XElement.Parse(await PostAsync(client, "/ui-api/setup-obsolete", Form(form), "ManicTimeSettings.xml"));
         Assert.Equal(("trial", "true", "5", "dbpw"), (xml.Element("License")?.Value, xml.Element("Upgrade")?.Element("Check")?.Value, xml.Element("AwayWhenInactiveFor")?.Value, xml.Element("DatabasePassword")?.Value));
         var server = xml.Element("Server")!;
-        Assert.Equal(("http://server", "15", "Manual", "DOMAIN\\ann", "pw"), (server.Element("Url")?.Value, server.Element("SyncInterval")?.Value, server.Element("ApproveTagsType")?.Value, server.Element("Username")?.Value, server.Element("Password")?.Value));
+        Assert.Equal(("http://server", "15", "Manual", "CORP\\ann", "pw"), (server.Element("Url")?.Value, server.Element("SyncInterval")?.Value, server.Element("ApproveTagsType")?.Value, server.Element("Username")?.Value, server.Element("Password")?.Value));
         Assert.Equal(["server:ManicTime/Tags", ":ManicTime/Applications"], server.Descendants("SettingsServerTimelineDto").Select(t => t.Element("Home")?.Value + ":" + t.Element("SchemaName")!.Value));
         Assert.Equal(["1 08:00-17:30", "5 08:00-17:30"], xml.Descendants("Day").Select(d => $"{d.Element("DayOfWeek")!.Value} {d.Descendants("From").Single().Value}-{d.Descendants("To").Single().Value}"));
         Assert.Equal(["word.exe", "excel.exe"], xml.Element("TrackingLists")!.Element("ProcessWhitelist")!.Elements().Select(e => e.Value));
@@ -100,12 +109,14 @@ public class SetupTests
         Assert.Equal(JTokenType.Null, old["databasePassword"]!.Type);
         Assert.Equal(JTokenType.Null, old["server"]!["password"]!.Type);
 
-        form = [.. form[..^6], ("password", "****"), ("updatePassword", "false"), ("logOnAs", "custom"), ("clientUsername", "DOMAIN\\ann"), ("clientPassword", ""), ("updateClientPassword", "false")];
+        form = [.. form[..^6], ("password", "****"), ("updatePassword", "false"), ("logOnAs", "custom"), ("clientUsername", "CORP\\ann"), ("clientPassword", ""), ("updateClientPassword", "false")];
         xml = XElement.Parse(await PostAsync(client, "/ui-api/setup-obsolete", Form(form), "ManicTimeSettings.xml"));
         Assert.Equal(("dbpw", "pw"), (xml.Element("DatabasePassword")?.Value, xml.Element("Server")!.Element("Password")?.Value));
 
-        foreach (var name in new[] { "", "ann", "DOMAIN%5Cann" }) // with a domain: PrincipalContext is Windows-only
-            Assert.Equal("false", await client.GetStringAsync($"/ui-api/setup-obsolete/checkUser?clientUsername={name}&clientPassword=pw&updateClientPassword=true"));
+        foreach (var (query, result) in new[] { ("CORP%5Cann&clientPassword=pw&updateClientPassword=true", "true"), ("CORP%5Cann&updateClientPassword=false", "true"),
+            ("CORP%5Cann&clientPassword=wrong&updateClientPassword=true", "false"), ("OTHER%5Cann&clientPassword=pw&updateClientPassword=true", "false"),
+            ("ann&clientPassword=pw&updateClientPassword=true", "false"), ("&clientPassword=pw&updateClientPassword=true", "false") })
+            Assert.Equal(result, await client.GetStringAsync($"/ui-api/setup-obsolete/checkUser?clientUsername={query}"));
     }
 
     [Fact]
