@@ -470,6 +470,7 @@ internal static class RsaXmlHelper
 		{
 			return result;
 		}
+		using Stream resourceStream = stream;
 		IFormatter formatter = new BinaryFormatter();
 		if (formatter.Deserialize(stream) is object[] array)
 		{
@@ -502,7 +503,6 @@ internal static class RsaXmlHelper
 				}
 			}
 		}
-		stream.Close();
 		return result;
 	}
 

@@ -127,6 +127,7 @@ public class SetupTests
         foreach (var url in new[] { "/ui-api/setup", "/ui-api/setup-obsolete" })
         {
             Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync(url)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync(url + "/checkUser?clientUsername=CORP%5Cann&clientPassword=pw&updateClientPassword=true")).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync(url, Form(("serverUrl", "http://server")))).StatusCode);
         }
 

@@ -63,12 +63,17 @@ public class TimelineTests
     }
 
     [Fact]
-    public async Task Merge_stops_when_the_target_stays_locked_and_keeps_the_source()
+    public async Task Merge_holds_the_source_and_stops_when_the_target_stays_locked_and_keeps_the_source()
     {
         using var factory = Start();
         var locks = factory.Services.GetRequiredService<TimelineLockService>();
         using (await locks.LockTimelineForUpdateAsync("server", TimeSpan.Zero, CancellationToken.None))
-            Assert.Equal(HttpStatusCode.InternalServerError, (await Merge(factory, "tags")).StatusCode);
+        {
+            var merge = Merge(factory, "tags");
+            await Task.Delay(1000);
+            await Assert.ThrowsAsync<TimeoutException>(() => locks.LockTimelineForUpdateAsync("tags", TimeSpan.Zero, CancellationToken.None));
+            Assert.Equal(HttpStatusCode.InternalServerError, (await merge).StatusCode);
+        }
         Assert.Equal([Shared, Other], Get(factory, "tags")!.Tags);
         Assert.Equal([Shared], Get(factory, "server")!.Tags);
     }

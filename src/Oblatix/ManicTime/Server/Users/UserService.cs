@@ -114,8 +114,9 @@ namespace Oblatix.ManicTime.Server.Users
                 .ConfigureAndResultAwait();
             await AutotaggingRuleTestDatabase.DeleteForUserAsync(cancellationToken, userId)
                 .ConfigureAndResultAwait();
-            await _tagCombinationListDatabase.DeleteForUserAsync(cancellationToken, user.Name)
-                .ConfigureAndResultAwait();
+            if (user != null)
+                await _tagCombinationListDatabase.DeleteForUserAsync(cancellationToken, user.Name)
+                    .ConfigureAndResultAwait();
             await _annualLeaveDatabase.DeleteAnnualLeaveRelatedDataForUserAsync(_userDatabase, cancellationToken, userId)
                 .ConfigureAndResultAwait();
         }

@@ -41,6 +41,9 @@ public class MyTimelinesControllerService
     {
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditTimelines);
 
+        // The source stays locked from its read to its deletion, so no change made to it meanwhile is
+        // lost. A lock not obtained within ten seconds stops the merge before anything is deleted.
+        using var sourceLock = await _timelineLockService.LockTimelineForUpdateAsync(sourceTimelineKey, TimeSpan.FromSeconds(10), cancellationToken);
         var sourceTimeline = await _timelineService.GetTimelineAsync(sourceTimelineKey);
         if (sourceTimeline == null)
             throw new NotFoundException($"Timeline {sourceTimelineKey} not found!");
@@ -53,9 +56,7 @@ public class MyTimelinesControllerService
         if (serverTagTimeline.TimelineKey == sourceTimeline.TimelineKey)
             throw new OperationValidationException($"Cannot merge same timeline!");
 
-        // Each timeline is locked only for its own step, never both at once; the import finishes
-        // and releases the target lock before the source is locked for deletion. A lock not
-        // obtained within ten seconds stops the merge before anything is deleted.
+        // The target is locked for the import alone.
         using (await _timelineLockService.LockTimelineForUpdateAsync(serverTagTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken))
         {
             await _tagImportService.ImportFromTimelineAsync(serverTagTimeline, sourceTimeline, TagMode.OnlyMissing, cancellationToken);
@@ -63,9 +64,6 @@ public class MyTimelinesControllerService
 
         // Deletion runs only after the import has completed without throwing, so a failed import
         // leaves the source intact.
-        using (await _timelineLockService.LockTimelineForUpdateAsync(sourceTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken))
-        {
-            await _timelineService.DeleteTimelineAsync(sourceTimeline.TimelineKey, "Merged into server tag timeline", null, cancellationToken);
-        }
+        await _timelineService.DeleteTimelineAsync(sourceTimeline.TimelineKey, "Merged into server tag timeline", null, cancellationToken);
     }
 }

@@ -52,6 +52,7 @@ public class SetupController : Controller
     [Route("checkUser")]
     public async Task<object> CheckUser(string clientUsername, string? clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
         {
             return ClientValidStatus.Success;
@@ -126,7 +127,7 @@ public class SetupController : Controller
                 if (string.IsNullOrEmpty(model.ClientUsername?.Trim()) == false)
                 {
                     connection.Username = model.ClientUsername.Trim();
-                    var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", model.ClientUsername.ToLower()), CancellationToken.None);
+                    var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", connection.Username.ToLower()), CancellationToken.None);
                     var user = users.SingleOrDefault(a => a.LockSecret == null);
                     connection.AccessToken = user?.Token;
                 }

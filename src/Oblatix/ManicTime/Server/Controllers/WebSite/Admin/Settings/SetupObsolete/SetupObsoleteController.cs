@@ -54,6 +54,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 		[HttpGet("checkUser")]
 		public bool CheckUser(string clientUsername, string clientPassword, bool updateClientPassword)
 		{
+			_authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
 			if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
 			{
 				return true;
