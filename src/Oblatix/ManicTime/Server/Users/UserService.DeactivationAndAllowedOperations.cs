@@ -74,10 +74,10 @@ public partial class UserService : IUserService
         
         // The builder receives the full user set, so allowed operations for one user may depend on
         // the others in the same call.
-        var usersOperatinBuilder = new UsersAllowedOperationsBuilder(currentUserId, users);
+        var usersOperationsBuilder = new UsersAllowedOperationsBuilder(currentUserId, users);
 
         // ToDictionary throws if the same UserId appears twice in the input.
-        return users.ToDictionary(a => a.UserId, a => usersOperatinBuilder.GetAllowedOperations(a));
+        return users.ToDictionary(a => a.UserId, a => usersOperationsBuilder.GetAllowedOperations(a));
     }
 
     /// <summary>
@@ -88,9 +88,9 @@ public partial class UserService : IUserService
         using var connection = await _connections.OpenDbConnectionIfClosedAsync(cancellationToken);
         // Unlike GetAllowedOperationsAsync, no user list is passed. Any operation rule that
         // depends on other users sees no set here.
-        var usersOperatinBuilder = new UsersAllowedOperationsBuilder(currentUserId);
+        var usersOperationsBuilder = new UsersAllowedOperationsBuilder(currentUserId);
 
-        return usersOperatinBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
+        return usersOperationsBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
     }
     
 }

@@ -78,11 +78,11 @@ namespace Oblatix.ManicTime.Server.Users
             // state.
             var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 
-            var usersOperatinBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(
+            var usersOperationsBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(
                 authenticationType, currentUserId, isUserCountBelowLicenseLimit));
             
             // Keys are user ids; duplicate ids in the input make ToDictionary throw.
-            return users.ToDictionary(a => a.UserId, a => usersOperatinBuilder.GetOperations(a));
+            return users.ToDictionary(a => a.UserId, a => usersOperationsBuilder.GetOperations(a));
         }
     }
 }

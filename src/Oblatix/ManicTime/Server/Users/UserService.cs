@@ -161,15 +161,15 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users,
             CancellationToken cancellationToken)
         {
-            var users1 = users.ToArray();
+            var userArray = users.ToArray();
             try
             {
                 using var impersonation = await _userContextScopeFactory.CreateLocalImpersonationOfManicTimeServerAsync()
                     .ConfigureAwait(false);
 
-                var adUsers = await _windowsUserFinder.GetUsersAsync(users1.Where(user => user.LoginType == LoginType.Windows),
+                var adUsers = await _windowsUserFinder.GetUsersAsync(userArray.Where(user => user.LoginType == LoginType.Windows),
                     cancellationToken).ConfigureAndResultAwait();
-                foreach (var user in users1.Where(user => user.LoginType == LoginType.Windows)
+                foreach (var user in userArray.Where(user => user.LoginType == LoginType.Windows)
                     .Join(adUsers, user => user.UserSourceInfo, adUser => adUser.UserSourceInfo, (user, adUser) => (user, adUser)))
                 {
                     if (!string.IsNullOrWhiteSpace(user.adUser.FirstName)

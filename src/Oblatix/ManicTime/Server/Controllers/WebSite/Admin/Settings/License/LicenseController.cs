@@ -90,21 +90,21 @@ public class LicenseController : Controller
 
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditSettings);
 
-        LicenseRecord License;
+        LicenseRecord license;
         switch (viewModel.LicenseType)
         {
             case "trial":
-                License = LicenseRecord.TrialLicense;
+                license = LicenseRecord.TrialLicense;
                 break;
             case "license":
                 // Name and key are assumed non-null here for the "license" type.
-                License = LicenseRecord.FromKeyString(viewModel.LicenseName!, viewModel.LicenseKey!);
+                license = LicenseRecord.FromKeyString(viewModel.LicenseName!, viewModel.LicenseKey!);
                 break;
             // Unknown or missing license types write nothing and return without error.
             default:
                 return;
         }
 
-        await _licenseWriter.WriteLicenseAsync(License, cancellationToken);
+        await _licenseWriter.WriteLicenseAsync(license, cancellationToken);
     }
 }

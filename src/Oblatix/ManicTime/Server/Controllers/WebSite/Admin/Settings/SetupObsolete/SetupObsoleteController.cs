@@ -178,7 +178,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 			deploymentSettings.Tracking.AwayWhenInactiveFor = awayWhenInactiveFor;
 
 			// tracking schedule
-			ParseJsonTackingSchedule(deploymentSettings, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo); 
+			ParseJsonTrackingSchedule(deploymentSettings, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo); 
 
 			// permit client use off-the-record
 			deploymentSettings.Tracking.AllowOffTheRecord = allowUserOffTheRecord;
@@ -225,11 +225,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 					Url = serverUrl.Trim()
 				};
 
-				var timelies = new System.Collections.Generic.List<SettingsServerTimelineDto>();
+				var timelines = new System.Collections.Generic.List<SettingsServerTimelineDto>();
 
 				if (publishTagTimeline)
 				{
-					timelies.Add(new()
+					timelines.Add(new()
 					{
 						Home = publishTagTimelineLegacy ? null : "server",
 						SchemaName = "ManicTime/Tags"
@@ -238,7 +238,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 
 				if (publishComputerUsageTimeline)
 				{
-					timelies.Add(new()
+					timelines.Add(new()
 					{
 						Home = null,
 						SchemaName = "ManicTime/ComputerUsage"
@@ -247,7 +247,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 
 				if (publishApplicationsTimeline)
 				{
-					timelies.Add(new()
+					timelines.Add(new()
 					{
 						Home = null,
 						SchemaName = "ManicTime/Applications"
@@ -256,14 +256,14 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 
 				if (publishDocumentsTimeline)
 				{
-					timelies.Add(new()
+					timelines.Add(new()
 					{
 						Home = null,
 						SchemaName = "ManicTime/Documents"
 					});
 				}
 
-				server.Timelines = timelies.ToArray();
+				server.Timelines = timelines.ToArray();
 
 				server.PublishScreenshots = publishScreenshots;
 
@@ -352,7 +352,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 			return value.SplitIntoLines(StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToArray();
 		}
 
-		private void ParseJsonTackingSchedule(
+		private void ParseJsonTrackingSchedule(
 			JsonDeploymentFile file, 
 			bool trackingScheduleEnabled,
 			string[]? trackingScheduleWeekdays,
