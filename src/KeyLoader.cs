@@ -23,7 +23,7 @@ internal class KeyLoader(IConfiguration configuration, IHostEnvironment environm
     }
 
     /// <summary>Fills the settings' key (Level bits) and IV with random bytes.</summary>
-    internal static void qig(SecureSettings settings)
+    internal static void GenerateKeyAndIv(SecureSettings settings)
     {
         settings.Key = RandomNumberGenerator.GetBytes(settings.Level / 8);
         settings.Iv = RandomNumberGenerator.GetBytes(8);

@@ -258,7 +258,7 @@ internal static class RsaXmlHelper
 				b = (byte)((byte)(data[index] << ((ArithmeticHelper.sld(16) - bitPosition) & ArithmeticHelper.sld(31))) >> ArithmeticHelper.sld(20));
 				bitPosition += ArithmeticHelper.sld(30);
 			}
-			stringBuilder.Append(StringLookup.skx(6581)[(int)b]);
+			stringBuilder.Append(StringLookup.skx(6581)[b]);
 			int groupPosition = stringBuilder.Length + ArithmeticHelper.sld(3);
 			if (groupPosition > ArithmeticHelper.sld(0) && groupPosition % ArithmeticHelper.sld(30) == 0)
 			{

@@ -135,11 +135,11 @@ internal class SecureSettings
 	{
 		get
 		{
-			// A null key is loaded on demand by KeyLoader.qig, which is expected to fill this
+			// A null key is loaded on demand by KeyLoader.GenerateKeyAndIv, which fills this
 			// field.
 			if (key == null)
 			{
-				KeyLoader.qig(this);
+				KeyLoader.GenerateKeyAndIv(this);
 			}
 			return key;
 		}
@@ -155,7 +155,7 @@ internal class SecureSettings
 		{
 			if (iv == null)
 			{
-				KeyLoader.qig(this);
+				KeyLoader.GenerateKeyAndIv(this);
 			}
 			return iv;
 		}

@@ -20,8 +20,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             int userCount = users.Length;
             var maxCount = license?.Restrictions.MaxUserCount ?? 1;
-            bool enoughSpace = userCount < maxCount;
-            return enoughSpace;
+            return userCount < maxCount;
         }
 
 
